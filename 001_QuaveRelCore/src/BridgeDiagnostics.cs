@@ -21,7 +21,10 @@ public sealed record BridgeDiagnosticSnapshot(
     bool PageLoaded,
     long? LastPipeAgeMs,
     long? LastStateAgeMs,
-    long? LastRendererAgeMs);
+    long? LastRendererAgeMs)
+{
+    public static readonly BridgeDiagnosticSnapshot Empty = new(0, 0, 0, 0, NativeBrowserStage.Connected, OverlayStage.None, false, null, null, null);
+}
 
 public sealed class BridgeDiagnostics
 {

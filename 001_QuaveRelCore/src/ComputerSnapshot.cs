@@ -24,4 +24,7 @@ public sealed record ComputerDiagnostic(
     IReadOnlyList<DisplayDiagnostic> Displays,
     int WpfRenderTier,
     string ApplicationSha256,
-    IReadOnlyList<string> ProbeFailures);
+    IReadOnlyList<string> ProbeFailures)
+{
+    public static readonly ComputerDiagnostic Empty = new("", "", "", "", "", 0, 0, [], [], 0, "", []);
+}

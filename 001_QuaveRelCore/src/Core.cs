@@ -20,7 +20,10 @@ public sealed record EditorDiagnosticSnapshot(
     long AssetRequests,
     long BlockedRequests,
     long FallbackLaunches,
-    IReadOnlyList<LocalCheckResult> LocalChecks);
+    IReadOnlyList<LocalCheckResult> LocalChecks)
+{
+    public static readonly EditorDiagnosticSnapshot Empty = new(EditorStage.Waiting, null, null, null, null, 0, 0, 0, 0, []);
+}
 
 public sealed class EditorDiagnostics
 {
@@ -36,7 +39,7 @@ public sealed class EditorDiagnostics
     /// Success clears the error code, and the HTTP status is kept either way but clamped, so 704 is
     /// stored as 599 and -1 as 0.
     /// </summary>
-    public void Navigation(bool success,int error,int status){lock(sync){stage=success?EditorStage.Navigated:EditorStage.NavigationFailed;navigationError=success?null:error;httpStatus=Math.Clamp(status,0,599);}}
+    public void Navigation(bool success,int error,int status){lock(sync){stage=success?EditorStage.Ready:EditorStage.NavigationFailed;navigationError=success?null:error;httpStatus=Math.Clamp(status,0,599);}}
     /// <summary>
     /// Formats as eight uppercase hex digits, so 5 becomes 0x00000005.
     /// </summary>
@@ -61,6 +64,9 @@ public sealed class EditorDiagnostics
     }
 }
 
-public sealed record WindowDiscoveryDiagnostic(long Calls,int Enumerated,int Visible,int ProcessFailures,int Matched,bool NativeSuccess,int NativeError);
+public sealed record WindowDiscoveryDiagnostic(long Calls,int Enumerated,int Visible,int ProcessFailures,int Matched,bool NativeSuccess,int NativeError)
+{
+    public static readonly WindowDiscoveryDiagnostic Empty = new(0, 0, 0, 0, 0, false, 0);
+}
 public sealed record CaptureWindowTraits(
     bool Valid,bool TopLevel,bool ToolWindow,bool Child,bool Cloaked,bool AffinityKnown,uint Affinity,bool Occluded);

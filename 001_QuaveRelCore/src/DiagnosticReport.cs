@@ -13,12 +13,16 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using QuaveRel.Core.Chromium;
-using QuaveRel.Core.Lyrics;
-using QuaveRel.Core.Session;
-using QuaveRel.Core.Telemetry;
 
 namespace QuaveRel.Core;
+
+/// <summary>
+/// The version of the report layout; it changes only when fields are renamed or removed.
+/// </summary>
+public static class DiagnosticSchemaVersion
+{
+    public const int Current = 1;
+}
 
 public sealed record DiagnosticReport
 {
@@ -42,14 +46,14 @@ public sealed record DiagnosticReport
     public IReadOnlyList<ResourceDiagnostic> Resources { get; init; } = [];
     public CaptureDiagnosticSnapshot Capture { get; init; } = new();
     public string CaptureStatus { get; init; } = "searching";
-    public BridgeDiagnosticSnapshot Bridge { get; init; } = new();
-    public EditorDiagnosticSnapshot Editor { get; init; } = new();
-    public LyricAnalysisSnapshot Analysis { get; init; } = new();
-    public NativeOutputSnapshot NativeOutput { get; init; } = new();
-    public WindowDiscoveryDiagnostic WindowDiscovery { get; init; } = new();
-    public ComputerDiagnostic Computer { get; init; } = new();
-    public RuntimePerformanceSample Performance { get; init; } = new();
-    public SessionLogSnapshot Session { get; init; } = new();
+    public BridgeDiagnosticSnapshot Bridge { get; init; } = BridgeDiagnosticSnapshot.Empty;
+    public EditorDiagnosticSnapshot Editor { get; init; } = EditorDiagnosticSnapshot.Empty;
+    public LyricAnalysisSnapshot Analysis { get; init; } = LyricAnalysisSnapshot.Empty;
+    public NativeOutputSnapshot NativeOutput { get; init; } = NativeOutputSnapshot.Empty;
+    public WindowDiscoveryDiagnostic WindowDiscovery { get; init; } = WindowDiscoveryDiagnostic.Empty;
+    public ComputerDiagnostic Computer { get; init; } = ComputerDiagnostic.Empty;
+    public RuntimePerformanceSample Performance { get; init; } = RuntimePerformanceSample.Empty;
+    public SessionLogSnapshot Session { get; init; } = SessionLogSnapshot.Empty;
 }
 
 public static class DiagnosticFile

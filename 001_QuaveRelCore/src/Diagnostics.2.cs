@@ -15,8 +15,6 @@ public enum ExtractionKind{Accessibility,Ocr}
 /// </summary>
 public enum NativeOperation{None,CaptureItemFactory,CaptureItemCreate,CaptureItemProjection,CaptureDeviceCreate,CaptureDeviceProjection,CaptureFramePoolCreate,CaptureSessionCreate,CaptureSessionStart,CaptureFrameRead,CaptureFrameCopy,CaptureBufferAccess,CaptureFrameResize,AudioEnumerateDevices,AudioEnumerateSessions,VisibleWindowProbe,VisibleWindowRead}
 public enum EditorStage{Waiting,Initializing,Navigating,Ready,InitializationFailed,NavigationFailed,ProcessFailed}
-public enum NativeBrowserStage{Waiting,Created,Unavailable}
-public enum OverlayStage{None,Waiting,Displayed,FontError,StateError}
 public enum LocalCheckTarget{EditorHtml,EditorScript,EditorStyle,OverlayScript,State}
 /// <summary>
 /// None is likewise the zero and default value here.

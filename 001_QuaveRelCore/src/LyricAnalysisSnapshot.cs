@@ -21,7 +21,10 @@ public sealed record LyricAnalysisSnapshot(
     WindowFrameMethod CaptureMode,
     string Isolation,
     string LastProbeReason = "NotAttempted",
-    long ProbeRequests = 0);
+    long ProbeRequests = 0)
+{
+    public static readonly LyricAnalysisSnapshot Empty = new(0, 0, 0, 0, 0, LyricFlow.Horizontal, WindowFrameMethod.None, "NotAttempted");
+}
 
 /// <summary>
 /// Aggregates fixed-cardinality lyric diagnostics. Isolation has one rolling

@@ -11,8 +11,8 @@ public sealed class NativeInteropException : System.Exception
     public NativeInteropException(NativeOperation operation, System.Exception cause)
         : base("Native interop failed", cause)
     {
-        // Operation values outside the enum fall back to Unknown.
-        Operation = System.Enum.IsDefined(operation) ? operation : NativeOperation.Unknown;
+        // Operation values outside the enum fall back to None.
+        Operation = System.Enum.IsDefined(operation) ? operation : NativeOperation.None;
         HResult = cause.HResult;
     }
 }

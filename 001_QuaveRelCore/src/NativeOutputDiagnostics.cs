@@ -16,7 +16,10 @@ public sealed record NativeOutputSnapshot(
     int ActiveStreams,
     long? LastFrameAgeMs,
     bool LastVisible,
-    string LastFailure);
+    string LastFailure)
+{
+    public static readonly NativeOutputSnapshot Empty = new("NativeNamedPipeBGRA", 0, 0, 0, 0, 0, null, false, "");
+}
 
 public sealed class NativeOutputDiagnostics
 {

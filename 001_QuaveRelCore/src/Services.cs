@@ -53,4 +53,8 @@ public sealed record RuntimePerformanceSample(
     UiTimingDiagnostic UI,
     PreviewTimingDiagnostic? Preview = null,
     string? SampledAtUtc = null
-);
+)
+{
+    public static readonly RuntimePerformanceSample Empty = new(0, 0, 0, 0, 0,
+        new RenderTimingDiagnostic(0, 0, 0, 0, 0, 0, 0, false, 0), new UiTimingDiagnostic(0, 0, 0, 0));
+}

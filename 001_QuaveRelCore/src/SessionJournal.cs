@@ -21,7 +21,10 @@ namespace QuaveRel.Core;
 /// Counters are read at snapshot time; Truncated is set when more entries exist than the history
 /// limit allows.
 /// </summary>
-public sealed record SessionLogSnapshot(string SessionId, string StorageState, long WrittenEntries, long DroppedEntries, long ReadFailures, bool Truncated, LogError? StorageError, IReadOnlyList<SessionLogEntry> Entries, long SuppressedRepeatedErrors = 0);
+public sealed record SessionLogSnapshot(string SessionId, string StorageState, long WrittenEntries, long DroppedEntries, long ReadFailures, bool Truncated, LogError? StorageError, IReadOnlyList<SessionLogEntry> Entries, long SuppressedRepeatedErrors = 0)
+{
+    public static readonly SessionLogSnapshot Empty = new("", "memory_only", 0, 0, 0, false, null, []);
+}
 
 public sealed class SessionJournal : IAsyncDisposable
 {
@@ -96,7 +99,7 @@ public sealed class SessionJournal : IAsyncDisposable
         if (!Enum.IsDefined(setting) || value is null || value.Length > 32) return false;
         if (setting is LogSetting.Color or LogSetting.ProgressColor or LogSetting.BackgroundColor) return ColorMath.TryParseHex(value, out _);
         // Only the exact strings produced by Boolean.ToString pass.
-        if (setting is LogSetting.StatusBar or LogSetting.Playback) return value is "True" or "False";
+        if (setting is LogSetting.Shadow or LogSetting.Smart) return value is "True" or "False";
         string? values = setting switch
         {
             LogSetting.Font => "liu long wenkai hand ma xiaowei kuaile huangyou sans serif",
@@ -162,8 +165,8 @@ public sealed class SessionJournal : IAsyncDisposable
                         if (currentBytes >= fileBytes) { await current.DisposeAsync().ConfigureAwait(false); current = null; nextPart++; }
                     }
                 }
-                catch (IOException error) when (item?.Action != LogAction.AppError) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); Record(LogAction.AppError, LogArea.LogStore, null, number: nextPart, error: error); }
-                catch (UnauthorizedAccessException error) when (item?.Action != LogAction.AppError) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); Record(LogAction.AppError, LogArea.LogStore, null, number: nextPart, error: error); }
+                catch (IOException error) when (item?.Action != LogAction.Fault) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); Record(LogAction.Fault, LogArea.Application, null, number: nextPart, error: error); }
+                catch (UnauthorizedAccessException error) when (item?.Action != LogAction.Fault) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); Record(LogAction.Fault, LogArea.Application, null, number: nextPart, error: error); }
                 finally { pending.Flush?.TrySetResult(true); }
             }
         }

@@ -3,7 +3,7 @@
  * accessibility query, captures its pixels for local OCR, and publishes fused lyric state with a
  * status code to RuntimeState. Each pass reads the requested capture control, enumerates windows,
  * refreshes a playback snapshot in the background, selects a candidate, takes the latest frame,
- * and may run a second probe capture when a legacy capture looks unhealthy. The current handle,
+ * and may run a second probe capture when the direct window capture looks unhealthy. The current handle,
  * process id and sourceId identify the source, and any change to them tears down capture and
  * trackers through DisposeCapture. Background tasks are harvested only once completed, so a pass
  * never waits on them. Every pass ends with a 160 ms delay, and cancellation exits the loop.
@@ -44,7 +44,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
     private WindowCapture? probe;
     private LocalOcr? ocr;
     /// <summary>
-    /// The last recognized observation, republished when a legacy capture yields no new frame but
+    /// The last recognized observation, republished when the direct window capture yields no new frame but
     /// recovery reports the lyric unchanged.
     /// </summary>
     private LyricObservation? held;
@@ -112,7 +112,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                 catch (OperationCanceledException) { break; }
                 continue;
             }
-            DiagnosticStage stage = DiagnosticStage.Enumeration;
+            DiagnosticStage stage = DiagnosticStage.Discovery;
             LyricObservation? accessible = null;
             string accessibleMessage = "";
             try
@@ -126,7 +126,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     try { playback = await audioQuery; }
                     catch (Exception ex) when (ex is not OutOfMemoryException)
                     {
-                        state.Diagnostics.Fault(DiagnosticStage.Audio, ex, now);
+                        state.Diagnostics.Fault(DiagnosticStage.AudioQuery, ex, now);
                         playback = new PlaybackSnapshot(now, false, []);
                     }
                     audioQuery = null;
@@ -202,11 +202,11 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                 }
                 string? text = null;
                 // The field is cleared before awaiting so the next pass can start a new query. A
-                // fault rethrows into the outer catch under the AccessibilityRead stage. Text from
+                // fault rethrows into the outer catch under the Accessibility stage. Text from
                 // a query started for an older source is ignored.
                 if (accessibility?.IsCompleted == true)
                 {
-                    stage = DiagnosticStage.AccessibilityRead;
+                    stage = DiagnosticStage.Accessibility;
                     var finished = accessibility;
                     accessibility = null;
                     if (accessibilitySourceId == sourceId) text = await finished;
@@ -221,10 +221,10 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                         candidate.Profile.Id,
                         text,
                         1,
-                        ExtractionKind.Semantic);
+                        ExtractionKind.Accessibility);
                     accessibleMessage = candidate.Profile.Name + " · 已读取桌面歌词文字";
                 }
-                stage = DiagnosticStage.CaptureStart;
+                stage = DiagnosticStage.CaptureOpen;
                 state.Diagnostics.Stage(stage);
                 try
                 {
@@ -236,21 +236,21 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                 catch (NativeInteropException ex)
                     when (CaptureBackendPolicy.CanIsolateItemFailure(candidate, ex))
                 {
-                    state.Diagnostics.Fault(DiagnosticStage.CaptureStart, ex, Environment.TickCount64);
+                    state.Diagnostics.Fault(DiagnosticStage.CaptureOpen, ex, Environment.TickCount64);
                     // When policy allows isolating the failure, creation is retried with the last
                     // argument true, the same form used for the probe.
                     capture = new WindowCapture((nint)handle, ReportCaptureFault,
                         candidate.Window.ProcessId, true);
                 }
                 state.Diagnostics.FrameSource(capture.Method, capture.Traits);
-                stage = DiagnosticStage.FirstFrameWait;
+                stage = DiagnosticStage.CaptureFrame;
                 state.Diagnostics.Stage(stage);
                 // Comparing attempt counts before and after TakeLatest tells whether this frame
                 // made a new isolation attempt, which is what gets reported to analysis.
                 long isolationBefore = capture.IsolationAttempts;
                 var image = capture.TakeLatest(token);
                 state.Diagnostics.FrameSource(capture.Method, capture.Traits);
-                if (capture.Method == WindowFrameMethod.Isolated ||
+                if (capture.Method == WindowFrameMethod.IsolatedWindow ||
                     capture.IsolationAttempts > isolationBefore)
                 {
                     lastProbeReason = capture.IsolationFailure;
@@ -269,12 +269,12 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     lastPixels = image;
                 }
                 var primaryQuality = image is null
-                    ? CaptureFrameQuality.NoFrame
+                    ? CaptureFrameQuality.Invalid
                     : CaptureHealthPolicy.Classify(image.Width, image.Height, image.Bgra);
-                // Health tracking and probing apply only to the Legacy method. Text counts as
+                // Health tracking and probing apply only to the WgcWindow method. Text counts as
                 // recent when read within 1500 ms, e.g. now 10000 and lastAccessible 9000 give
                 // 1000, which qualifies.
-                if (capture.Method == WindowFrameMethod.Legacy)
+                if (capture.Method == WindowFrameMethod.WgcWindow)
                 {
                     health.Observe(now, primaryQuality);
                     if (primaryQuality == CaptureFrameQuality.Content) lastProbeReason = "NotNeeded";
@@ -289,7 +289,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     // whether to start one.
                     if (ocr is not null && health.TryStartProbe(now,
                         IsVerifiedLyricWindow(candidate) &&
-                        ((image is null) || (primaryQuality != CaptureFrameQuality.NoFrame)),
+                        ((image is null) || (primaryQuality != CaptureFrameQuality.Invalid)),
                         probedTextPossible))
                         probe = new WindowCapture((nint)handle, ReportCaptureFault,
                             candidate.Window.ProcessId, true);
@@ -300,7 +300,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                 // cancels after that budget or with the outer token, whichever comes first.
                 if (probe is not null && health.TryTakeProbeSlot(now))
                 {
-                    stage = DiagnosticStage.DiagnosticProbe;
+                    stage = DiagnosticStage.CapabilityProbe;
                     state.Diagnostics.Stage(stage);
                     using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
                     linked.CancelAfter(health.RemainingProbeMilliseconds(now));
@@ -317,7 +317,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     if (isolated is not null && CaptureHealthPolicy.Classify(isolated.Width,
                         isolated.Height, isolated.Bgra) == CaptureFrameQuality.Content)
                     {
-                        stage = DiagnosticStage.Recognition;
+                        stage = DiagnosticStage.Ocr;
                         isolatedPixels = Recognize(isolated, probe, candidate, progress: false);
                     }
                     // probeGate observes even a null result so its visibility can lapse while the
@@ -354,7 +354,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     StopProbe(Environment.TickCount64);
                 if (image is not null && ocr is not null)
                 {
-                    stage = DiagnosticStage.Recognition;
+                    stage = DiagnosticStage.Ocr;
                     // Frames from the primary capture are recognized with progress tracking. A
                     // promoted probe frame was recognized without it, so its presentation is
                     // analysed here once with the freshly reset highlighter.
@@ -364,7 +364,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     }
                     else if (pixels?.Presentation is { } presentation)
                     {
-                        pixels = pixels.Value with
+                        pixels = pixels with
                         {
                             Presentation = highlighter.Analyze(image.Width, image.Height,
                                 image.Bgra, presentation, Environment.TickCount64)
@@ -375,7 +375,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     held = pixels;
                     PublishReading(pixels, accessible, accessibleMessage, candidate, capture.Method);
                 }
-                else if (ocr is not null && capture.Method == WindowFrameMethod.Legacy &&
+                else if (ocr is not null && capture.Method == WindowFrameMethod.WgcWindow &&
                     capture.Error.Length == 0 && recovery.IsUnchanged(now))
                 {
                     // No missed repaint and Windows' previous frame still represents the
@@ -416,7 +416,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     {
                         // Non-isolated captures that recovery judges stalled are dropped and
                         // rebuilt on the next pass; the isolated method is left alone.
-                        if (capture.Method != WindowFrameMethod.Isolated &&
+                        if (capture.Method != WindowFrameMethod.IsolatedWindow &&
                             recovery.ShouldRebuild(Environment.TickCount64))
                         {
                             ResetSession();
@@ -463,7 +463,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
     }
 
     /// <summary>
-    /// Runs OCR on one frame and returns a Pixel observation, or null when no line survives
+    /// Runs OCR on one frame and returns an Ocr observation, or null when no line survives
     /// selection. Lines below 0.78 confidence are dropped before spatial selection. Flow is
     /// vertical only when every selected line is vertical, so one horizontal line among two makes
     /// it Horizontal. The observation's confidence is the lowest of the selected lines, and
@@ -479,7 +479,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
             image.Width, image.Height);
         Dump(image, recognized, selected, backend, candidate);
         var flow = selected.Count > 0 && selected.All(static x => x.Vertical)
-            ? LyricFlow.VerticalRightToLeft : LyricFlow.Horizontal;
+            ? LyricFlow.Vertical : LyricFlow.Horizontal;
         var initial = new LyricPresentation(flow, selected.Select(x => new LyricLine(
             x.Text, new LyricTextBox(x.Left, x.Top, x.Right, x.Bottom))).ToArray());
         var presentation = progress
@@ -492,19 +492,19 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
         state.Diagnostics.Ocr(Stopwatch.GetElapsedTime(start).TotalMilliseconds, recognized.Count, selected.Count);
         return selected.Count == 0 ? null : new LyricObservation(sourceId, candidate.Profile.Id,
             string.Join('\n', selected.Select(static x => x.Text)),
-            selected.Min(static x => x.Confidence), ExtractionKind.Pixel, presentation);
+            selected.Min(static x => x.Confidence), ExtractionKind.Ocr, presentation);
     }
 
     private static bool IsVerifiedLyricWindow(WindowCandidate candidate) =>
         CaptureBackendPolicy.IsVerifiedLyricWindow(candidate);
 
     /// <summary>
-    /// Graphics capture interop faults are reported as capture start failures, all others as
-    /// first-frame waits.
+    /// Faults of the graphics capture setup steps are reported under the capture-open stage, all
+    /// others under the capture-frame stage.
     /// </summary>
     private void ReportCaptureFault(Exception ex) =>
-        state.Diagnostics.Fault(ex is NativeInteropException { Operation: NativeOperation.GraphicsCapture }
-            ? DiagnosticStage.CaptureStart : DiagnosticStage.FirstFrameWait,
+        state.Diagnostics.Fault(ex is NativeInteropException { Operation: >= NativeOperation.CaptureItemFactory and <= NativeOperation.CaptureSessionStart }
+            ? DiagnosticStage.CaptureOpen : DiagnosticStage.CaptureFrame,
             ex, Environment.TickCount64);
 
     /// <summary>
@@ -540,8 +540,8 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
         Publish(words,
             accessible is not null ? accessibleMessage
                 : selected is null ? "当前字形未可靠识别，正在自动重试。"
-                : candidate.Profile.Name + (method == WindowFrameMethod.Isolated ? " · 独立窗口读取歌词"
-                    : method == WindowFrameMethod.DxgiDuplication ? " · 兼容读取与杂字筛选"
+                : candidate.Profile.Name + (method == WindowFrameMethod.IsolatedWindow ? " · 独立窗口读取歌词"
+                    : method == WindowFrameMethod.VisibleWindow ? " · 兼容读取与杂字筛选"
                     : " · 本地识别桌面歌词"),
             words.Visible ? "tracking" : selected is null ? "ocr-unreliable" : "text-pending");
     }

@@ -8,6 +8,18 @@ using System.Buffers.Binary;
 
 namespace QuaveRel.Windows;
 
+/// <summary>
+/// The worker's answer to one request. Every value but Ok is a failure whose name is one of
+/// LyricAnalysisDiagnostics' reasons; TryHeader refuses any value above 13.
+/// </summary>
+internal enum IsolatedCaptureStatus : ushort {
+    Ok, InvalidRequest, InvalidWindow, ProcessMismatch, Minimized, HiddenWindow, ProtectedWindow,
+    AffinityUnavailable, InvalidBounds, InvalidDimensions, GdiUnavailable, PrintFailed, BlankFrame,
+    InternalError
+}
+
+internal readonly record struct IsolatedCaptureHeader(IsolatedCaptureStatus Status, int Width, int Height, int Payload);
+
 internal static class IsolatedCaptureProtocol {
     internal const int RequestBytes = 16;
     internal const int ResponseBytes = 32;

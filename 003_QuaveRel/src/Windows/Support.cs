@@ -105,9 +105,9 @@ public sealed class RuntimeState
             // The saved appearance is optional. Continue with defaults rather
             // than making a corrupted preference prevent the desktop window.
             Journal.Record(
-                LogAction.FailedToRestorePersistedAppearanceSettings,
-                LogArea.Diagnostics,
-                exception: error);
+                LogAction.Fault,
+                LogArea.Style,
+                error: error);
         }
     }
 
@@ -129,9 +129,9 @@ public sealed class RuntimeState
             // not flood the journal.
             if (lyric.Visible != value.Visible || lyric.Player != value.Player || lyric.Status != value.Status)
             {
-                Journal.Record(LogAction.FeedCarrierStateChanged, LogArea.FeedOutput,
+                Journal.Record(LogAction.CaptureStateChanged, LogArea.Capture,
                     new Dictionary<LogSetting, string> { [LogSetting.Player] = value.Player },
-                    confidence: value.Visible ? 1 : 0);
+                    number: value.Visible ? 1 : 0);
             }
             lyric = value;
             diagnostic = message;
@@ -245,7 +245,7 @@ public sealed class RuntimeState
     /// Returns the control and generation as one pair, so a worker can start under a generation
     /// that matches the selection it read.
     /// </summary>
-    public (LyricControl control, long generation) ReadCaptureControl() { lock (sync) return (control, captureGeneration); }
+    public (LyricControl Control, long Generation) ReadCaptureControl() { lock (sync) return (control, captureGeneration); }
     public LyricControl ReadControl() { lock (sync) return control; }
 
     /// <summary>
@@ -282,14 +282,14 @@ public sealed class RuntimeState
             }
             if (playerChanged)
             {
-                Journal.Record(LogAction.ChangedFeedSource, LogArea.CaptureSource, new Dictionary<LogSetting, string>
+                Journal.Record(LogAction.PlayerChanged, LogArea.Source, new Dictionary<LogSetting, string>
                 {
                     [LogSetting.Player] = value.Player!
                 });
             }
             if (running != control.Running)
             {
-                Journal.Record(running ? LogAction.StartedFeedWriterBrowser : LogAction.StoppedFeedWriterBrowser, LogArea.CaptureSource);
+                Journal.Record(running ? LogAction.LyricsStarted : LogAction.LyricsStopped, LogArea.Source);
             }
             // Changing only Hidden reaches just this assignment: no generation bump, no reset and
             // no log entry.
@@ -333,7 +333,7 @@ public sealed class RuntimeState
             // leaves the previous saved style whole.
             File.Move(temp, stylePath, true);
             style = value;
-            Journal.Record(LogAction.ChangedLyricStyle, LogArea.RenderDisplay,
+            Journal.Record(LogAction.StyleApplied, LogArea.Style,
                 LyricStyleDiagnostics.Settings(value));
         }
         return true;

@@ -44,27 +44,27 @@ public sealed class WindowCapture:IDisposable
         this.reportFault=reportFault;this.isolatedOnly=isolatedOnly;resources=new(reportFault);
         // operation is advanced before each native step so the catch below knows which stage
         // threw.
-        NativeOperation operation=NativeOperation.Validation;
+        NativeOperation operation=NativeOperation.None;
         // Isolated-only mode skips every capture API and leaves the capture fields null.
         if(isolatedOnly){isolated=new(hwnd,expectedProcessId);return;}
         try{
             if(!GraphicsCaptureSession.IsSupported())throw new NotSupportedException("当前Windows不支持窗口捕获，请使用Windows 10 2004及以上版本。");
-            operation=NativeOperation.ItemActivation;
+            operation=NativeOperation.CaptureItemFactory;
             // The class name is wrapped in an HSTRING for RoGetActivationFactory and is deleted in
             // the finally below whatever happens.
             Marshal.ThrowExceptionForHR(WindowsCreateString("Windows.Graphics.Capture.GraphicsCaptureItem","Windows.Graphics.Capture.GraphicsCaptureItem".Length,out var activation));
             Guid iid=new("3628E81B-3CAC-4C60-B7F4-23CE0E0C3356");nint factory=0;
             try{
-                Marshal.ThrowExceptionForHR(RoGetActivationFactory(activation,ref iid,out factory));operation=NativeOperation.ItemInterop;
+                Marshal.ThrowExceptionForHR(RoGetActivationFactory(activation,ref iid,out factory));operation=NativeOperation.CaptureItemCreate;
                 // The local ABI reference is released in the finally once the projected item has
                 // been made from it.
                 nint abi=CaptureItemAbi.CreateForWindow(factory,hwnd);
                 try{
-                    operation=NativeOperation.ItemProjection;
+                    operation=NativeOperation.CaptureItemProjection;
                     item=GraphicsCaptureItem.FromAbi(abi);
                 }finally{Marshal.Release(abi);}
             }finally{if(factory!=0)Marshal.Release(factory);WindowsDeleteString(activation);}
-            operation=NativeOperation.Direct3dDevice;uint flags=0x20;
+            operation=NativeOperation.CaptureDeviceCreate;uint flags=0x20;
             // The device is first requested with one driver type; if that fails, partial outputs
             // are released and a second type is tried, and only that second result is checked.
             int create=D3D11CreateDevice(0,1,0,flags,0,0,7,out var native,out _,out var context);
@@ -75,21 +75,21 @@ public sealed class WindowCapture:IDisposable
                 // raw pointers are released in the finally, so only the projected device remains,
                 // owned by resources.
                 Marshal.ThrowExceptionForHR(create);Marshal.ThrowExceptionForHR(Marshal.QueryInterface(native,in dxgiId,out dxgi));Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi,out winrtDevice));
-                operation=NativeOperation.WinrtProjection;
+                operation=NativeOperation.CaptureDeviceProjection;
                 device=resources.Own(MarshalInterface<IDirect3DDevice>.FromAbi(winrtDevice));
             }finally{if(winrtDevice!=0)Marshal.Release(winrtDevice);if(dxgi!=0)Marshal.Release(dxgi);Release(ref native,ref context);}
-            operation=NativeOperation.FramePool;poolSize=item.Size;
+            operation=NativeOperation.CaptureFramePoolCreate;poolSize=item.Size;
             // The pool holds two buffers sized to the window as it is now; FrameArrived recreates
             // it when the content size changes.
             pool=resources.Own(Direct3D11CaptureFramePool.CreateFreeThreaded(device,DirectXPixelFormat.B8G8R8A8UIntNormalized,2,poolSize));
             // Each event subscription is registered with resources so that cleanup unhooks it.
             pool.FrameArrived+=FrameArrived;resources.Add(()=>pool.FrameArrived-=FrameArrived);
-            operation=NativeOperation.CaptureStart;
+            operation=NativeOperation.CaptureSessionCreate;
             session=resources.Own(pool.CreateCaptureSession(item));session.IsCursorCaptureEnabled=false;
             item.Closed+=ItemClosed;resources.Add(()=>item.Closed-=ItemClosed);
             // Capture starts last, so handlers fire only once the pool, session and close hook all
             // exist.
-            operation=NativeOperation.FirstFrame;session.StartCapture();
+            operation=NativeOperation.CaptureSessionStart;session.StartCapture();
         }catch(Exception ex){
             // When fallback isn't allowed, everything is disposed and the error is rethrown
             // wrapped with its stage, except OutOfMemoryException, which passes through unchanged.
@@ -109,7 +109,7 @@ public sealed class WindowCapture:IDisposable
             catch(Exception archiveException){
                 Dispose();
                 if(archiveException is OutOfMemoryException)throw;
-                throw new NativeInteropException(NativeOperation.FallbackArchive,archiveException);
+                throw new NativeInteropException(NativeOperation.VisibleWindowProbe,archiveException);
             }
         }
     }
@@ -120,14 +120,14 @@ public sealed class WindowCapture:IDisposable
         // Only one frame is processed at a time; frames arriving while busy, or after disposal,
         // are dropped.
         if(disposed||Interlocked.Exchange(ref busy,1)==1)return;
-        NativeOperation operation=NativeOperation.FrameAcquire;
+        NativeOperation operation=NativeOperation.CaptureFrameRead;
         try{using var frame=sender.TryGetNextFrame();if(frame==null)return;
             int w=frame.ContentSize.Width,h=frame.ContentSize.Height;
             // Frames with an empty size, wider than 8192, taller than 2048, or within 100 ms of
             // the last accepted one are skipped; e.g. with frames every 16 ms, roughly one in
             // seven is kept.
             if(w<1||h<1||w>8192||h>2048||Environment.TickCount64-lastFrame<100)return;
-            lastFrame=Environment.TickCount64;operation=NativeOperation.CopyFrame;using var source=await SoftwareBitmap.CreateCopyFromSurfaceAsync(frame.Surface);
+            lastFrame=Environment.TickCount64;operation=NativeOperation.CaptureFrameCopy;using var source=await SoftwareBitmap.CreateCopyFromSurfaceAsync(frame.Surface);
             using var converted=SoftwareBitmap.Convert(source,BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied);
             // Four bytes per Bgra8 pixel: a 640 by 120 frame needs 307200 bytes.
             global::Windows.Storage.Streams.Buffer buffer=new((uint)(converted.PixelWidth*converted.PixelHeight*4));
@@ -135,7 +135,7 @@ public sealed class WindowCapture:IDisposable
             // The buffer's raw memory is reached through IBufferByteAccess and copied into a
             // managed array, so the stored frame outlives the bitmap and buffer disposed when this
             // method ends.
-            operation=NativeOperation.BufferAccess;nint data;buffer.As<IBufferByteAccess>().Buffer(out data);
+            operation=NativeOperation.CaptureBufferAccess;nint data;buffer.As<IBufferByteAccess>().Buffer(out data);
             byte[] bytes=new byte[(int)buffer.Length];Marshal.Copy(data,bytes,0,bytes.Length);
             // Checking disposed under the lock stops a late frame from refilling latest after
             // Dispose has cleared it.
@@ -143,7 +143,7 @@ public sealed class WindowCapture:IDisposable
             // The pool is recreated only after the current frame is stored, so the new size
             // applies to later frames.
             if(frame.ContentSize.Width!=poolSize.Width||frame.ContentSize.Height!=poolSize.Height){
-                operation=NativeOperation.FramePoolResize;
+                operation=NativeOperation.CaptureFrameResize;
                 poolSize=frame.ContentSize;sender.Recreate(device,DirectXPixelFormat.B8G8R8A8UIntNormalized,2,poolSize);
             }
         }
@@ -162,13 +162,13 @@ public sealed class WindowCapture:IDisposable
     /// until a new one arrives.
     /// </summary>
     public CapturedPixels? TakeLatest(CancellationToken token=default)
-    {if(disposed||token.IsCancellationRequested)return null;if(isolatedOnly)return isolated?.TryCapture(token);if(visibleRegion!=null){try{var visual=isolated?.TryCapture(token);return token.IsCancellationRequested?null:visual??visibleRegion.TakeLatest();}catch(Exception ex)when(ex is not OutOfMemoryException){throw new NativeInteropException(NativeOperation.VisibleRegionCapture,ex);}}lock(sync){var value=latest;latest=null;return value;}}
+    {if(disposed||token.IsCancellationRequested)return null;if(isolatedOnly)return isolated?.TryCapture(token);if(visibleRegion!=null){try{var visual=isolated?.TryCapture(token);return token.IsCancellationRequested?null:visual??visibleRegion.TakeLatest();}catch(Exception ex)when(ex is not OutOfMemoryException){throw new NativeInteropException(NativeOperation.VisibleWindowRead,ex);}}lock(sync){var value=latest;latest=null;return value;}}
     /// <summary>
-    /// RedirectionBackup is reported when the isolated client is the only source, or last succeeded
-    /// in fallback mode; otherwise fallback reports VisibleRegionFallback and direct capture
-    /// reports DirectFrame.
+    /// IsolatedWindow is reported when the isolated client is the only source, or last succeeded in
+    /// fallback mode; otherwise fallback reports VisibleWindow and direct capture reports
+    /// WgcWindow.
     /// </summary>
-    public WindowFrameMethod Method=>isolatedOnly||(visibleRegion!=null&&isolated?.LastSuccess==true)?WindowFrameMethod.RedirectionBackup:visibleRegion!=null?WindowFrameMethod.VisibleRegionFallback:WindowFrameMethod.DirectFrame;
+    public WindowFrameMethod Method=>isolatedOnly||(visibleRegion!=null&&isolated?.LastSuccess==true)?WindowFrameMethod.IsolatedWindow:visibleRegion!=null?WindowFrameMethod.VisibleWindow:WindowFrameMethod.WgcWindow;
     public string IsolationFailure=>isolatedOnly?isolated?.Failure??"NotAttempted":visibleRegion==null?"NotNeeded":isolated?.Failure??"NotAttempted";
     public long IsolationAttempts=>isolated?.Attempts??0;
     public CaptureWindowTraits? Traits=>visibleRegion?.Traits;

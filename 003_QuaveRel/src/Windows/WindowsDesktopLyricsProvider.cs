@@ -33,7 +33,7 @@ internal static class CaptureFallback {
     /// operation or error code is not covered.
     /// </summary>
     public static bool Allowed(NativeOperation operation, Exception error) =>
-        operation == NativeOperation.CaptureStart && error.HResult == unchecked((int)0x80070057);
+        operation == NativeOperation.CaptureSessionCreate && error.HResult == unchecked((int)0x80070057);
 }
 internal interface IVisibleDesktop {
     VisibleWindowState Inspect(nint hwnd);
