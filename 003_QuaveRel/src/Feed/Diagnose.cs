@@ -121,19 +121,31 @@ public static class Diagnose
                 writer.WriteEndObject();
             }
         }
-        catch (Exception ex) { writer.WriteStartObject(); writer.WriteString("error", $"{ex.GetType().Name}: {ex.Message}"); writer.WriteEndObject(); }
+        catch (Exception ex)
+        {
+            // A failure inside a session's object closes that object first, so the error object
+            // lands in the array.
+            while (writer.CurrentDepth > 2) writer.WriteEndObject();
+            writer.WriteStartObject(); writer.WriteString("error", $"{ex.GetType().Name}: {ex.Message}"); writer.WriteEndObject();
+        }
         writer.WriteEndArray();
 
         writer.WriteStartArray("playerWindows");
-        foreach (var s in PlayerWindows.All())
+        IReadOnlyList<WindowSnapshot> windows = [];
+        try
         {
-            writer.WriteStartObject();
-            writer.WriteString("process", s.Process);
-            writer.WriteString("class",   s.ClassName);
-            writer.WriteString("title",   s.Title);
-            writer.WriteBoolean("visible", s.Visible);
-            writer.WriteEndObject();
+            windows = PlayerWindows.All();
+            foreach (var s in windows)
+            {
+                writer.WriteStartObject();
+                writer.WriteString("process", s.Process);
+                writer.WriteString("class",   s.ClassName);
+                writer.WriteString("title",   s.Title);
+                writer.WriteBoolean("visible", s.Visible);
+                writer.WriteEndObject();
+            }
         }
+        catch (Exception ex) { writer.WriteStartObject(); writer.WriteString("error", ex.GetType().Name); writer.WriteEndObject(); }
         writer.WriteEndArray();
 
         writer.WriteStartArray("audio");
@@ -158,7 +170,7 @@ public static class Diagnose
         catch (Exception ex) { writer.WriteStartObject(); writer.WriteString("error", ex.GetType().Name); writer.WriteEndObject(); }
         writer.WriteEndArray();
 
-        var songHint = PlayerWindows.AnySong(PlayerWindows.All());
+        var songHint = PlayerWindows.AnySong(windows);
         // When AnySong finds nothing, the property is written explicitly as null, so consumers
         // always see the key.
         if (songHint is (var player, var info))

@@ -34,7 +34,13 @@ public static class Program
                 return 0;
             case "gifts-dump":
                 Console.OutputEncoding = Encoding.UTF8;
-                CompanionGiftReader.Dump(launch.Gifts, Console.Out, all: launch.All);
+                // Where the system has no UI Automation at all, the dump says so and fails.
+                try { CompanionGiftReader.Dump(launch.Gifts, Console.Out, all: launch.All); }
+                catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+                {
+                    Console.Error.WriteLine("UI 自动化用不了：" + ex.GetType().Name);
+                    return 1;
+                }
                 return 0;
         }
         using var stop = new CancellationTokenSource();
