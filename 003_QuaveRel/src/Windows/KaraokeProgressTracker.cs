@@ -53,7 +53,8 @@ public sealed class KaraokeProgressTracker
             }
         if (ink.Count < 8) return null;
         var (a, b) = TwoColours(ink.Select(p => p.Colour).ToList());
-        if (a is null || b is null || Distance(a, b) < ColourDistance) return null;
+        // Anti-aliased edges give a colour between the ink and the background; that is not a second ink.
+        if (a is null || b is null || Distance(a, b) < ColourDistance || Blend(a, b, background) || Blend(b, a, background)) return null;
         // Each position along the line is labelled by the colour most of its ink is nearest to.
         var length = vertical ? bottom - top : right - left;
         var votes = new int[length];
@@ -99,6 +100,20 @@ public sealed class KaraokeProgressTracker
             b = sumB.Select(s => (int)(s / nB)).ToArray();
         }
         return (a, b);
+    }
+
+    /// <summary>Whether colour lies on the way from the background to ink, as an edge pixel's mix of the two does.</summary>
+    private static bool Blend(int[] colour, int[] ink, int[] background)
+    {
+        double along = 0, length = 0;
+        for (var ch = 0; ch < 4; ch++)
+        {
+            along += (colour[ch] - background[ch]) * (double)(ink[ch] - background[ch]);
+            length += (ink[ch] - background[ch]) * (double)(ink[ch] - background[ch]);
+        }
+        var t = length > 0 ? along / length : -1;
+        return t is >= 0 and <= 1 && Enumerable.Range(0, 4).All(ch =>
+            Math.Abs(colour[ch] - (background[ch] + t * (ink[ch] - background[ch]))) < ColourDistance / 2.0);
     }
 
     /// <summary>The commonest colour on the box's edge, in 16-level steps per channel.</summary>
