@@ -32,7 +32,7 @@ public static class Diagnose
         // Any exception here stops the remaining sessions and adds a single error object in their
         // place, and the array is still closed below.
         try {
-            var manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask();
+            var manager = await MediaSessionReader.Manager();
             foreach (var action in new[] { "--play", "--pause", "--next", "--prev" })
             {
                 // An action runs only when its key is present with a non-empty player name, e.g.

@@ -25,12 +25,21 @@ public static class MediaSessionReader
     }
 
     /// <summary>
+    /// The system's session manager. Off Windows WinRT is not touched at all: its runtime, once
+    /// activated without COM, fails later in a finalizer and ends the process.
+    /// </summary>
+    public static async Task<GlobalSystemMediaTransportControlsSessionManager> Manager() =>
+        OperatingSystem.IsWindows()
+            ? await GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask()
+            : throw new PlatformNotSupportedException("System media sessions need Windows.");
+
+    /// <summary>
     /// Reads the session MediaSessionPick chooses, preferring preferPlayer; null when there is no
     /// session. The position runs on from the session's last update while it plays.
     /// </summary>
     public static async Task<MediaReading?> ReadAsync(string preferPlayer)
     {
-        var manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask();
+        var manager = await Manager();
         var sessions = manager.GetSessions().ToArray();
         var current = manager.GetCurrentSession()?.SourceAppUserModelId;
         var candidates = sessions.Select(s => new MediaSessionPick.Candidate(PlayerOf(s.SourceAppUserModelId),
