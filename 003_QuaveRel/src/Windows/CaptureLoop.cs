@@ -3,9 +3,9 @@
  * accessibility query, captures its pixels for local OCR, and publishes fused lyric state with a
  * status code to RuntimeState. Each pass reads the requested capture control, enumerates windows,
  * refreshes a playback snapshot in the background, selects a candidate, takes the latest frame,
- * and may run a second probe capture when the direct window capture looks unhealthy. The current handle,
- * process id and sourceId identify the source, and any change to them tears down capture and
- * trackers through DisposeCapture. Background tasks are harvested only once completed, so a pass
+ * and may run a second probe capture when the direct window capture looks unhealthy. The current
+ * handle, process id and sourceId identify the source, and any change to them tears down capture
+ * and trackers through DisposeCapture. Background tasks are harvested only once completed, so a pass
  * never waits on them. Every pass ends with a 160 ms delay, and cancellation exits the loop.
  */
 using System.Diagnostics;
