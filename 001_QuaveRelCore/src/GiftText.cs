@@ -13,7 +13,7 @@ public static partial class GiftText
     /// Longer forms come before their prefixes, so at one position 送出了 wins over 送出 and
     /// 送给主播 over 送给.
     /// </summary>
-    public static readonly string[] Keywords = ["送出了", "送出", "送给主播", "送给", "赠送"];
+    private static readonly string[] Keywords = ["送出了", "送出", "送给主播", "送给", "赠送"];
 
     /// <summary>
     /// The earliest keyword in the text, as its position and length; (-1, 0) when there is none.

@@ -42,7 +42,7 @@ internal sealed class NativeVisibleDesktop : IVisibleDesktop
     }
 
     /// <summary>The frame DWM draws, without the invisible resize borders; the window rectangle if DWM cannot say.</summary>
-    internal static PixelBounds Bounds(nint hwnd)
+    private static PixelBounds Bounds(nint hwnd)
     {
         if (DwmGetWindowAttribute(hwnd, DwmwaExtendedFrameBounds, out Rect r, Marshal.SizeOf<Rect>()) < 0 && !GetWindowRect(hwnd, out r)) return default;
         return new PixelBounds(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
