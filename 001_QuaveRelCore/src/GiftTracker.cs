@@ -186,8 +186,10 @@ public sealed class GiftTracker
             // A combo seen for the first time in this session (it ran before we
             // attached, or its first rows scrolled away) is reported from the
             // count it has reached rather than emitted with a zero baseline,
-            // which would credit lifetime diamonds as if they had just been sent.
+            // which would credit lifetime diamonds as if they had just been sent. The combo's
+            // last seen count is still the row's own count.
             output.Add(New(now with { Count = delta }, nowMs));
+            combos[gKey] = combos[gKey] with { Count = now.Count };
         }
     }
 

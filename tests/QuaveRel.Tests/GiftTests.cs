@@ -195,6 +195,18 @@ public class GiftTests
     }
 
     [Fact]
+    public void AComboFirstSeenPartwayCountsItsNextRowFromTheRowsCount()
+    {
+        var tracker = new GiftTracker();
+        var hank = new GiftRow("Hank", "玫瑰", null, 3);
+        tracker.Rebase([hank]);
+        var grown = tracker.Push([hank with { Count = 4 }], 1000).Single();
+        Assert.Equal((1, 1), (grown.Count, grown.Total));
+        var next = tracker.Push([hank with { Count = 4 }, hank with { Count = 6 }], 1400).Single();
+        Assert.Equal((2, 3, grown.Combo, true), (next.Count, next.Total, next.Combo, next.Repeat));
+    }
+
+    [Fact]
     public void ShapeMasksPersonalTextAndOutlinesTheTree()
     {
         Assert.Equal("‹5字›送出了x3", GiftShape.Mask("Alice送出了x3"));

@@ -70,6 +70,17 @@ public sealed class RuntimeStateTests : IDisposable
         Assert.Equal(32, LyricStyleDiagnostics.Settings(style).Count);
     }
 
+    [Fact]
+    public void AStyleSavedWithoutProgressModeKeepsItsValuesAndTurnsSingleIntoAuto()
+    {
+        var old = new RuntimeState(Path.Combine(folder, "none.json")).Read().style with { Font = "sans", Weight = 500, Size = 120, Layout = "single" };
+        var saved = JsonSerializer.SerializeToNode(old)!.AsObject();
+        foreach (var key in saved.Select(p => p.Key).SkipWhile(k => k != "ProgressMode").ToList()) saved.Remove(key);
+        File.WriteAllText(StylePath, saved.ToJsonString());
+        var style = new RuntimeState(StylePath).Read().style;
+        Assert.Equal(("sans", 500, 120, "auto", "both"), (style.Font, style.Weight, style.Size, style.Layout, style.ProgressMode));
+    }
+
     private static List<JsonElement> Lines(MemoryStream output) =>
         Encoding.UTF8.GetString(output.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement).ToList();
 
