@@ -97,7 +97,12 @@ public class CaptureTests
         Assert.True(recovery.ShouldRebuild(CaptureRecovery.StallMs));
         Assert.False(recovery.ShouldRebuild(CaptureRecovery.StallMs + 1));
         recovery.Frame(3000, false);
+        var health = new CaptureHealthPolicy();
+        health.Begin(0);
+        health.Observe(3000, CaptureFrameQuality.Content);
         Assert.True(recovery.IsUnchanged(4000));
+        // One frame, then silence: the quiet refresh is due before the health policy calls the still lyric stale.
+        Assert.False(health.TryStartProbe(3000 + CaptureRecovery.QuietRefreshMs, verifiedLyricWindow: true, trustedAccessibleText: false));
         Assert.False(recovery.ShouldRefresh(3000 + CaptureRecovery.QuietRefreshMs - 1));
         Assert.True(recovery.ShouldRefresh(3000 + CaptureRecovery.QuietRefreshMs));
         Assert.True(recovery.Refreshing);

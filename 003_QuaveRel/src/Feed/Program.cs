@@ -4,6 +4,7 @@
  * in the background, turns RuntimeState and the media sessions into state and level lines on a
  * short tick, and applies control lines from standard input until that ends or Ctrl+C is pressed.
  */
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using QuaveRel.Core;
@@ -18,6 +19,9 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
+        // Per-monitor (v2) DPI awareness: window rectangles, metrics and the screen DC in physical
+        // pixels, as DWM's frame bounds and the candidate sizes are.
+        if (OperatingSystem.IsWindows()) SetProcessDpiAwarenessContext(-4);
         Launch launch;
         try { launch = Parse(args); }
         catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
@@ -83,6 +87,8 @@ public static class Program
 
     private static string Value(IReadOnlyList<string> args, ref int i) =>
         ++i < args.Count ? args[i] : throw new ArgumentException(args[i - 1] + " 缺少取值");
+
+    [DllImport("user32.dll")] private static extern bool SetProcessDpiAwarenessContext(nint value);
 }
 
 /// <summary>

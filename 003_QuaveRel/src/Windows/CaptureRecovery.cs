@@ -9,8 +9,11 @@ namespace QuaveRel.Windows;
 
 public sealed class CaptureRecovery
 {
-    /// <summary>Time without a frame after which one quiet refresh is asked for.</summary>
-    public const int QuietRefreshMs = 3000;
+    /// <summary>
+    /// Time without a frame after which one quiet refresh is asked for; shorter than the 2000 ms after
+    /// which CaptureHealthPolicy counts the capture stale, so a still lyric starts no probe.
+    /// </summary>
+    public const int QuietRefreshMs = 1500;
     /// <summary>After a refresh revealed a missed repaint, the next quiet refresh comes sooner.</summary>
     public const int MissedRepaintRefreshMs = 1000;
     /// <summary>Time a fresh capture may take to deliver its first frame before it counts as stalled.</summary>

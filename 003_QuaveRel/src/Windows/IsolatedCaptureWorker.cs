@@ -66,6 +66,11 @@ internal static class IsolatedCaptureWorker
             finally { ReleaseDC(0, screen); }
             if (!printed) return (IsolatedCaptureStatus.PrintFailed, 0, 0, null);
             if (pixels is null) return (IsolatedCaptureStatus.GdiUnavailable, 0, 0, null);
+            // GDI leaves the fourth byte of a 32-bit DIB unused, normally 0: a frame without any
+            // alpha is opaque. A frame with real alpha goes as it is.
+            var alpha = false;
+            for (var i = 3; i < pixels.Length && !alpha; i += 4) alpha = pixels[i] != 0;
+            if (!alpha) for (var i = 3; i < pixels.Length; i += 4) pixels[i] = 255;
             // A frame of one single colour shows nothing of the window.
             var first = BinaryPrimitives.ReadUInt32LittleEndian(pixels);
             for (var i = 4; i < pixels.Length; i += 4)

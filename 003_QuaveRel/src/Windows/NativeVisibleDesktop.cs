@@ -95,7 +95,8 @@ internal static class Gdi
     {
         var memory = CreateCompatibleDC(compatible);
         if (memory == 0) return null;
-        var info = new BitmapInfo { Size = Marshal.SizeOf<BitmapInfo>(), Width = width, Height = -height, Planes = 1, BitCount = 32 };
+        // Size is that of the BITMAPINFOHEADER alone, without the colour entry.
+        var info = new BitmapInfo { Size = 40, Width = width, Height = -height, Planes = 1, BitCount = 32 };
         var bitmap = CreateDIBSection(compatible, ref info, 0, out var bits, 0, 0);
         try
         {
