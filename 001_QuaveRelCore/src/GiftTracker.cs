@@ -107,9 +107,9 @@ public sealed class GiftTracker
         // stable edge changes.
         if ((DownOnly && top > bottom) || (UpOnly && bottom > top)) { bottom = 0; top = 0; }
 
-        // After three empty reads clear prev, p is empty and this branch is skipped. Every row of
-        // the next read is then reported as fresh without a history check.
-        if (p.Count > 0 && bottom == 0 && top == 0)
+        // After three empty reads clear prev, p is empty and nothing aligns, so the next read is
+        // screened against the history too.
+        if (bottom == 0 && top == 0)
         {
             // The tables overlap nowhere. When the read carries rows that were
             // already reported this is a repaint or a transient garbled read, so

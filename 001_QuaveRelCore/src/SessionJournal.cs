@@ -150,7 +150,7 @@ public sealed class SessionJournal : IAsyncDisposable
                         var now = item.AtUtc[..Math.Min(8, item.AtUtc.Length)];
                         if (current is null || !Equals(currentStamp, now))
                         {
-                            await (current?.DisposeAsync() ?? ValueTask.CompletedTask).ConfigureAwait(false);
+                            await (current?.DisposeAsync() ?? ValueTask.CompletedTask).ConfigureAwait(false); current = null;
                             if (!Equals(currentStamp, now)) { currentStamp = now; nextPart = 0; }
                             currentBytes = 0;
                             current = new StreamWriter(Path.Combine(directory!, $"session-{stamp}-{now}-{nextPart:000}.jsonl"), new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.Read, Options = FileOptions.SequentialScan }) { NewLine = "\n", AutoFlush = false };
@@ -165,8 +165,9 @@ public sealed class SessionJournal : IAsyncDisposable
                         if (currentBytes >= fileBytes) { await current.DisposeAsync().ConfigureAwait(false); current = null; nextPart++; }
                     }
                 }
-                catch (IOException error) when (item?.Action != LogAction.Fault) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); Record(LogAction.Fault, LogArea.Application, null, number: nextPart, error: error); }
-                catch (UnauthorizedAccessException error) when (item?.Action != LogAction.Fault) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); Record(LogAction.Fault, LogArea.Application, null, number: nextPart, error: error); }
+                // A fault entry that fails in turn is dropped without recording another one.
+                catch (IOException error) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); if (item?.Action != LogAction.Fault) Record(LogAction.Fault, LogArea.Application, null, number: nextPart, error: error); }
+                catch (UnauthorizedAccessException error) { Interlocked.Increment(ref dropped); storage = "degraded"; storageError = LogError.From(error); if (item?.Action != LogAction.Fault) Record(LogAction.Fault, LogArea.Application, null, number: nextPart, error: error); }
                 finally { pending.Flush?.TrySetResult(true); }
             }
         }
@@ -218,7 +219,8 @@ public sealed class SessionJournal : IAsyncDisposable
         // SessionEnded is recorded before disposed is set so it still reaches the queue;
         // completing the writer lets the loop drain what remains.
         Record(LogAction.SessionEnded, LogArea.Application); disposed = true; queue?.Writer.TryComplete();
-        // The wait is capped at two seconds; on timeout the loop keeps running on its own.
-        if (writer is not null) try { await writer.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); } catch (TimeoutException) { }
+        // The wait is capped at two seconds; on timeout the loop keeps running on its own, and a loop
+        // that failed ends disposal quietly.
+        if (writer is not null) await writer.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
     }
 }

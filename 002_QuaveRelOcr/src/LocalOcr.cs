@@ -24,11 +24,13 @@ public sealed class LocalOcr : IDisposable
         options.AddSessionConfigEntry("session.intra_op.allow_spinning", "0");
         options.AddSessionConfigEntry("session.inter_op.allow_spinning", "0");
         detector = new(Path.Combine(modelDirectory, "det.onnx"), options);
-        // If the recognizer fails to load, the detector is disposed first so the exception does
-        // not leave a live session behind.
+        // If the recognizer or the character list fails to load, the sessions already made are
+        // disposed so the exception does not leave a live session behind.
         try { recognizer = new(Path.Combine(modelDirectory, "rec.onnx"), options); }
         catch { detector.Dispose(); throw; }
-        var characters = File.ReadAllLines(Path.Combine(modelDirectory, "characters.txt")).Where(s => s.Length > 0).ToList();
+        List<string> characters;
+        try { characters = File.ReadAllLines(Path.Combine(modelDirectory, "characters.txt")).Where(s => s.Length > 0).ToList(); }
+        catch { detector.Dispose(); recognizer.Dispose(); throw; }
         if (!characters.Contains(" ")) characters.Add(" ");
         // Index 0 is the empty blank class, so dictionary entry i matches recognizer class i. A
         // space is appended when the file lacks one, and the class count must then equal this

@@ -117,6 +117,12 @@ public class DiagnosticsTests
             var reread = new SessionJournal(folder, null);
             Assert.Contains(reread.Snapshot().Entries, e => e.SessionId == journal.SessionId && e.Action == LogAction.SessionEnded);
             await reread.DisposeAsync();
+            // A folder that can't be made fails every write, the fault entry's too; flushes still end.
+            var blocked = new SessionJournal(Directory.GetFiles(folder)[0], null);
+            await blocked.FlushAsync();
+            await blocked.FlushAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(("degraded", 2), (blocked.Snapshot().StorageState, blocked.Snapshot().DroppedEntries));
+            await blocked.DisposeAsync();
         }
         finally { Directory.Delete(folder, true); }
     }

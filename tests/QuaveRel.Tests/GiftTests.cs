@@ -191,6 +191,9 @@ public class GiftTests
         Assert.Equal(("Eve", 3, 4, added[0].Combo, true), (grown.User, grown.Count, grown.Total, grown.Combo, grown.Repeat));
         // A garbled read that shares no edge repaints rows already seen: nothing new.
         Assert.Empty(tracker.Push([bob], 300));
+        // Empty reads that forget the table, then the same table again: still nothing new.
+        for (var i = 0; i < GiftTracker.EmptyClears; i++) Assert.Empty(tracker.Push([], 400));
+        Assert.Empty(tracker.Push([alice, bob, eve with { Count = 4 }], 500));
         Assert.Equal(2, tracker.Seq);
     }
 
