@@ -29,8 +29,8 @@ public static class CandidateSelector
         // Sizes are converted to 96-DPI units when Dpi is in the 96–480 range. For example, a
         // 1200×150 window at 144 DPI becomes 800×100, which makes it a horizontal strip and, if
         // layered, translucent, since 800 ≥ 4×100.
-        var logicalWidth = w.Dpi is >= 96 and <= 480 ? w.Dpi / 96d : 1d;
-        var logicalW = w.Width / logicalWidth; var logicalH = w.Height / logicalWidth;
+        var scale = w.Dpi is >= 96 and <= 480 ? w.Dpi / 96d : 1d;
+        var logicalW = w.Width / scale; var logicalH = w.Height / scale;
         var horizontalStrip = w.Width >= 120 && logicalH <= 360 && logicalW >= logicalH * 1.5;
         var tallStrip = w.Width >= 120 && strong && w.Layered && logicalH <= 600 && logicalW >= logicalH * 1.2;
         var translucent = w.Width >= 120 && w.Layered && logicalH <= 220 && logicalW >= logicalH * 4;

@@ -132,8 +132,8 @@ public sealed class SessionJournal : IAsyncDisposable
     }
     async Task WriteLoop()
     {
-        // currentStamp starts as a non-string, so the first entry always opens a file.
-        StreamWriter? current = null; long currentBytes = 0; int nextPart = 0; object currentStamp = DateTime.MinValue;
+        // currentMonth starts as a non-string, so the first entry always opens a file.
+        StreamWriter? current = null; long currentBytes = 0; int nextPart = 0; object currentMonth = DateTime.MinValue;
         try
         {
             await foreach (var pending in queue!.Reader.ReadAllAsync().ConfigureAwait(false))
@@ -147,13 +147,13 @@ public sealed class SessionJournal : IAsyncDisposable
                         // The prefix is the first eight characters of the round-trip timestamp,
                         // that is year, month and a trailing dash; a new prefix restarts part
                         // numbering.
-                        var now = item.AtUtc[..Math.Min(8, item.AtUtc.Length)];
-                        if (current is null || !Equals(currentStamp, now))
+                        var month = item.AtUtc[..Math.Min(8, item.AtUtc.Length)];
+                        if (current is null || !Equals(currentMonth, month))
                         {
                             await (current?.DisposeAsync() ?? ValueTask.CompletedTask).ConfigureAwait(false); current = null;
-                            if (!Equals(currentStamp, now)) { currentStamp = now; nextPart = 0; }
+                            if (!Equals(currentMonth, month)) { currentMonth = month; nextPart = 0; }
                             currentBytes = 0;
-                            current = new StreamWriter(Path.Combine(directory!, $"session-{stamp}-{now}-{nextPart:000}.jsonl"), new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.Read, Options = FileOptions.SequentialScan }) { NewLine = "\n", AutoFlush = false };
+                            current = new StreamWriter(Path.Combine(directory!, $"session-{stamp}-{month}-{nextPart:000}.jsonl"), new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.Read, Options = FileOptions.SequentialScan }) { NewLine = "\n", AutoFlush = false };
                             // Trimming runs after the new file exists, so it counts towards the
                             // kept files.
                             TrimFiles();

@@ -51,16 +51,16 @@ public sealed class LocalOcr : IDisposable
         var detectWidth = Math.Max(32, (int)Math.Round(image.Width * detectScale / 32f) * 32);
         var detectHeight = Math.Max(32, (int)Math.Round(image.Height * detectScale / 32f) * 32);
         var input = Resize(image, 0, 0, image.Width, image.Height, detectWidth, detectHeight, true, detectWidth);
-        using var semanticResults = detector.Run([NamedOnnxValue.CreateFromTensor(detector.InputMetadata.Keys.First(), input)]);
-        var semantic = semanticResults.First().AsTensor<float>();
+        using var detectionResults = detector.Run([NamedOnnxValue.CreateFromTensor(detector.InputMetadata.Keys.First(), input)]);
+        var detection = detectionResults.First().AsTensor<float>();
         // The grid size comes from the model output, not the input tensor, and ScaleBounds maps
         // grid cells back to source pixels with truncating integer division.
-        var probabilityWidth = semantic.Dimensions[^1];
-        var probabilityHeight = semantic.Dimensions[^2];
-        if (semantic is DenseTensor<float> denseSemantic) return Components(image, probabilityWidth, probabilityHeight, denseSemantic.Buffer.Span);
-        return Components(image, probabilityWidth, probabilityHeight, semantic.ToArray());
+        var probabilityWidth = detection.Dimensions[^1];
+        var probabilityHeight = detection.Dimensions[^2];
+        if (detection is DenseTensor<float> denseDetection) return Components(image, probabilityWidth, probabilityHeight, denseDetection.Buffer.Span);
+        return Components(image, probabilityWidth, probabilityHeight, detection.ToArray());
 
-        IReadOnlyList<OcrLine> Components(OcrImage source, int gridWidth, int gridHeight, ReadOnlySpan<float> pixels)
+        IReadOnlyList<OcrLine> Components(OcrImage source, int gridWidth, int gridHeight, ReadOnlySpan<float> probabilities)
         {
             var visited = new bool[gridWidth * gridHeight];
             var boxes = new List<OcrBounds>();
@@ -69,7 +69,7 @@ public sealed class LocalOcr : IDisposable
             // Any unvisited cell with probability at least 0.3 seeds a breadth-first flood fill.
             // The queue array is sized to the whole grid because each cell enters it at most once.
             for (var start = 0; start < visited.Length; start++)
-                if (!visited[start] && !(pixels[start] < 0.3f))
+                if (!visited[start] && !(probabilities[start] < 0.3f))
             {
                 var head = 0;
                 var queueLength = 0;
@@ -86,7 +86,7 @@ public sealed class LocalOcr : IDisposable
                     var index = queue[head++];
                     var px = index % gridWidth;
                     var py = index / gridWidth;
-                    confidence += pixels[index];
+                    confidence += probabilities[index];
                     left = Math.Min(left, px);
                     right = Math.Max(right, px);
                     top = Math.Min(top, py);
@@ -99,7 +99,7 @@ public sealed class LocalOcr : IDisposable
                         var ny = py + yy;
                         if (nx < 0 || ny < 0 || nx >= gridWidth || ny >= gridHeight) continue;
                         var neighbor = ny * gridWidth + nx;
-                        if (!visited[neighbor] && pixels[neighbor] >= 0.3f)
+                        if (!visited[neighbor] && probabilities[neighbor] >= 0.3f)
                         {
                             visited[neighbor] = true;
                             queue[queueLength++] = neighbor;
@@ -210,8 +210,7 @@ public sealed class LocalOcr : IDisposable
             var dy = Math.Clamp(sy - y0, 0f, 1f);
             for (var channel = 0; channel < 3; channel++)
             {
-                var c = channel;
-                float Pixel(int px, int py) => image.Bgra[(py * image.Width + px) * 4 + c];
+                float Pixel(int px, int py) => image.Bgra[(py * image.Width + px) * 4 + channel];
                 var a = Pixel(x0, y0);
                 var b = Pixel(x1, y0);
                 var d = Pixel(x0, y1);

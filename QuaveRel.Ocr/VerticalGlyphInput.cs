@@ -18,31 +18,31 @@ internal static class VerticalGlyphInput
         var glyphs = components.Count >= 2 && components.All(x => x.Width >= bounds.Width * .5 && x.Height >= bounds.Width * .25 && x.Height <= bounds.Width * 1.7) && components.OrderBy(x => x.Top).Zip(components.OrderBy(x => x.Top).Skip(1), (a, b) => b.Top >= a.Bottom).All(x => x)
             ? components.OrderBy(x => x.Top).ToList() : ProjectGlyphs(image, bounds, bg);
         if (glyphs.Count is < 2 or > 100) return false;
-        var w = glyphs.Max(x => x.Height);
+        var tallest = glyphs.Max(x => x.Height);
         // Any glyph under 28% of the tallest glyph's height rejects the column.
-        if (glyphs.Any(x => x.Height < w * .28 || x.Left < bounds.Left || x.Right > bounds.Right || x.Top < bounds.Top || x.Bottom > bounds.Bottom)) return false;
+        if (glyphs.Any(x => x.Height < tallest * .28 || x.Left < bounds.Left || x.Right > bounds.Right || x.Top < bounds.Top || x.Bottom > bounds.Bottom)) return false;
         var gaps = glyphs.Zip(glyphs.Skip(1), (a, b) => b.Top - a.Bottom).ToArray();
         // Gaps must not be negative or exceed 1.6 column widths, and their spread must stay within
         // 0.8 widths, so spacing is even.
         if (gaps.Any(x => x < 0 || x > bounds.Width * 1.6) || gaps.Max() - gaps.Min() > bounds.Width * .8) return false;
-        var height = w + 6;
-        // textHeight is the strip's row stride in pixels: each glyph gets 3 pixels on either side,
-        // so widths 20 and 22 give 54.
-        var textHeight = glyphs.Sum(x => x.Width + 6);
+        var stripHeight = tallest + 6;
+        // The strip's width, and so its row stride in pixels: each glyph gets 3 pixels on either
+        // side, so widths 20 and 22 give 54.
+        var stripWidth = glyphs.Sum(x => x.Width + 6);
         // The long product keeps the size check itself from overflowing.
-        if ((long)textHeight * height > 8_000_000) return false;
-        var buffer = new byte[textHeight * height * 4];
+        if ((long)stripWidth * stripHeight > 8_000_000) return false;
+        var buffer = new byte[stripWidth * stripHeight * 4];
         for (var i = 0; i < buffer.Length; i += 4) { buffer[i] = bg[0]; buffer[i + 1] = bg[1]; buffer[i + 2] = bg[2]; buffer[i + 3] = 255; }
         var x = 3;
         foreach (var glyph in glyphs)
         {
             // Each glyph is centred vertically under the 3-pixel top margin.
-            var y = 3 + (w - glyph.Height) / 2;
+            var y = 3 + (tallest - glyph.Height) / 2;
             for (var r = 0; r < glyph.Height; r++)
-                Array.Copy(image.Bgra, ((glyph.Top + r) * image.Width + glyph.Left) * 4, buffer, ((r + y) * textHeight + x) * 4, glyph.Width * 4);
+                Array.Copy(image.Bgra, ((glyph.Top + r) * image.Width + glyph.Left) * 4, buffer, ((r + y) * stripWidth + x) * 4, glyph.Width * 4);
             x += glyph.Width + 6;
         }
-        strip = new OcrImage(textHeight, height, buffer);
+        strip = new OcrImage(stripWidth, stripHeight, buffer);
         return true;
     }
 
