@@ -173,7 +173,7 @@ public sealed partial class CompanionGiftReader : IDisposable
 
         /// 缓存的节点只在它那扇窗里有效，窗还在就先用它，每隔一阵再重新找一次窗口。
         nint hwnd = (section != 0 && Windows.Alive(sectionWindow) && now - lastFindAt < 5000) ? sectionWindow : 0;
-        // A different window found here makes the check at 135 drop the old section.
+        // A different window found here makes the check below drop the old section.
         if (hwnd == 0)
         {
             hwnd = Windows.Find(options.Process, options.Title);
@@ -272,7 +272,7 @@ public sealed partial class CompanionGiftReader : IDisposable
         foreach (var ev in tracker.Push(rows, now)) { writer.Gift(ev); sent++; }
         writer.GiftStatus("live", "在读直播伴侣礼物");
         // The first time a fallback slice yields rows, drop it and rescan right away with
-        // narrowing set. The Push at 199 has already sent that slice's events.
+        // narrowing set. The Push above has already sent that slice's events.
         if (sectionSlice && rows.Count > 0 && !narrowTried)
         {
             /// 托底那一片不一定是礼物消息那一片，读到礼物之后再整窗找一次。
@@ -324,9 +324,9 @@ public sealed partial class CompanionGiftReader : IDisposable
     {
         var list = new List<GiftRow>();
         // Rows that GiftParser cannot recognise return null and are dropped.
-        foreach (var (all, pixel) in GiftLocate.Rows(sectionTree, options.Names, slice))
+        foreach (var (texts, images) in GiftLocate.Rows(sectionTree, options.Names, slice))
         {
-            var row = GiftParser.Parse(all, pixel, options.Names);
+            var row = GiftParser.Parse(texts, images, options.Names);
             if (row is not null) list.Add(row);
         }
         return list;
@@ -403,10 +403,10 @@ public sealed partial class CompanionGiftReader : IDisposable
             var rows = GiftLocate.Rows(found.Section, options.Names, found.Slice);
             output.WriteLine($"--- 切出 {rows.Count} 行");
             // Parses and prints only the first 30 rows.
-            foreach (var (texts, pixel) in rows.Take(30))
+            foreach (var (texts, images) in rows.Take(30))
             {
-                var row = GiftParser.Parse(texts, pixel, options.Names);
-                output.WriteLine($"  {(row is not null ? $"昵称 {GiftShape.Mask(row.User, null)}｜礼物 {row.GiftName}｜×{row.Count}{(row.GiftId is int giftId ? $"｜id {giftId}" : "")}" : "认不出")}  ← {GiftShape.Mask(string.Join(" ", texts), options.Names)}{(pixel.Count > 0 ? "  图：" + string.Join("/", pixel.Select(i => GiftShape.Mask(i, options.Names))) : "")}");
+                var row = GiftParser.Parse(texts, images, options.Names);
+                output.WriteLine($"  {(row is not null ? $"昵称 {GiftShape.Mask(row.User, null)}｜礼物 {row.GiftName}｜×{row.Count}{(row.GiftId is int giftId ? $"｜id {giftId}" : "")}" : "认不出")}  ← {GiftShape.Mask(string.Join(" ", texts), options.Names)}{(images.Count > 0 ? "  图：" + string.Join("/", images.Select(i => GiftShape.Mask(i, options.Names))) : "")}");
             }
             /// 再只读礼物区那一片几次，计时。
             int id = found.Section.Id;

@@ -156,7 +156,7 @@ public static class Diagnose
                 string name = "";
                 // The process may have exited or be inaccessible, and the name then stays empty
                 // rather than failing the entry.
-                try { using var p = System.Diagnostics.Process.GetProcessById((int)level.ProcessId); name = p.ProcessName; } catch { }
+                try { using var p = System.Diagnostics.Process.GetProcessById(level.ProcessId); name = p.ProcessName; } catch { }
                 writer.WriteStartObject();
                 writer.WriteNumber("pid",     level.ProcessId);
                 writer.WriteString("process", name);

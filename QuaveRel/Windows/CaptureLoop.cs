@@ -278,11 +278,11 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                 {
                     health.Observe(now, primaryQuality);
                     if (primaryQuality == CaptureFrameQuality.Content) lastProbeReason = "NotNeeded";
-                    bool probedTextPossible = lastAccessible != long.MinValue &&
+                    bool recentAccessibleText = lastAccessible != long.MinValue &&
                         now - lastAccessible <= 1500;
                     // A running probe is stopped as soon as the primary shows content or
                     // accessible text is recent, since the probe is then not needed.
-                    if (health.IsProbing && ((primaryQuality == CaptureFrameQuality.Content) || probedTextPossible))
+                    if (health.IsProbing && ((primaryQuality == CaptureFrameQuality.Content) || recentAccessibleText))
                         StopProbe(now);
                     // A probe needs the OCR models, because its frames are only useful once
                     // recognized; health decides from the verified-window check and recent text
@@ -290,7 +290,7 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     if (ocr is not null && health.TryStartProbe(now,
                         IsVerifiedLyricWindow(candidate) &&
                         ((image is null) || (primaryQuality != CaptureFrameQuality.Invalid)),
-                        probedTextPossible))
+                        recentAccessibleText))
                         probe = new WindowCapture((nint)handle, ReportCaptureFault,
                             candidate.Window.ProcessId, true);
                 }

@@ -10,7 +10,7 @@ namespace QuaveRel.Windows;
 
 /// <summary>
 /// The worker's answer to one request. Every value but Ok is a failure whose name is one of
-/// LyricAnalysisDiagnostics' reasons; TryHeader refuses any value above 13.
+/// LyricAnalysisDiagnostics' reasons; TryHeader refuses any value above InternalError.
 /// </summary>
 internal enum IsolatedCaptureStatus : ushort {
     Ok, InvalidRequest, InvalidWindow, ProcessMismatch, Minimized, HiddenWindow, ProtectedWindow,
@@ -50,7 +50,7 @@ internal static class IsolatedCaptureProtocol {
             (int)BinaryPrimitives.ReadUInt32LittleEndian(bytes[24..]) != expectedPid ||
             BinaryPrimitives.ReadUInt32LittleEndian(bytes[28..]) != 0) return false;
         var status = (IsolatedCaptureStatus)BinaryPrimitives.ReadUInt16LittleEndian(bytes[6..]);
-        if ((int)status > 13) return false;
+        if (status > IsolatedCaptureStatus.InternalError) return false;
         uint width = BinaryPrimitives.ReadUInt32LittleEndian(bytes[12..]);
         uint height = BinaryPrimitives.ReadUInt32LittleEndian(bytes[16..]);
         uint payload = BinaryPrimitives.ReadUInt32LittleEndian(bytes[20..]);

@@ -23,7 +23,7 @@ internal sealed class NativeVisibleDesktop : IVisibleDesktop
         var affinityKnown = GetWindowDisplayAffinity(hwnd, out var affinity);
         return new VisibleWindowState((int)pid, bounds, desktop,
             Visible: IsWindowVisible(hwnd), Minimized: IsIconic(hwnd), TopLevel: GetAncestor(hwnd, GaRoot) == hwnd,
-            Child: ((long)GetWindowLongPtr(hwnd, GwlStyle) & WsChild) != 0, Cloaked: Cloaked(hwnd),
+            Child: (GetWindowLongPtr(hwnd, GwlStyle) & WsChild) != 0, Cloaked: Cloaked(hwnd),
             ToolWindow: (exStyle & WsExToolWindow) != 0, AffinityKnown: affinityKnown, Affinity: affinity,
             Occluded: Occluded(hwnd, bounds));
     }
@@ -59,7 +59,7 @@ internal sealed class NativeVisibleDesktop : IVisibleDesktop
         for (var above = GetWindow(hwnd, GwHwndPrev); above != 0; above = GetWindow(above, GwHwndPrev))
         {
             if (!IsWindowVisible(above) || IsIconic(above) || Cloaked(above)
-                || ((long)GetWindowLongPtr(above, GwlExStyle) & WsExTransparent) != 0) continue;
+                || (GetWindowLongPtr(above, GwlExStyle) & WsExTransparent) != 0) continue;
             var other = Bounds(above);
             if (other.Width > 0 && other.Height > 0 && other.Left < bounds.Right && bounds.Left < other.Right
                 && other.Top < bounds.Bottom && bounds.Top < other.Bottom) return true;

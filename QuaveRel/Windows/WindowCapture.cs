@@ -106,10 +106,10 @@ public sealed class WindowCapture:IDisposable
                 if(expectedProcessId>0)isolated=new(hwnd,expectedProcessId);
                 ReportFault(new NativeInteropException(operation,ex));
             }
-            catch(Exception archiveException){
+            catch(Exception fallbackException){
                 Dispose();
-                if(archiveException is OutOfMemoryException)throw;
-                throw new NativeInteropException(NativeOperation.VisibleWindowProbe,archiveException);
+                if(fallbackException is OutOfMemoryException)throw;
+                throw new NativeInteropException(NativeOperation.VisibleWindowProbe,fallbackException);
             }
         }
     }

@@ -19,7 +19,7 @@ public static class WindowDiscovery
     /// Holds the counts from the latest Enumerate call; it is replaced whole by Volatile.Write, so
     /// readers always get a complete record.
     /// </summary>
-    private static WindowDiscoveryDiagnostic last = new(0, 0, 0, 0, 0, false, 0);
+    private static WindowDiscoveryDiagnostic last = WindowDiscoveryDiagnostic.Empty;
     private static readonly ProcessProductCache products = new();
     [DllImport("user32.dll",SetLastError=true)]
     private static extern bool EnumWindows(EnumProc callback,nint data);
