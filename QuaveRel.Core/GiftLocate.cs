@@ -128,14 +128,14 @@ public static class GiftLocate
         // A slice is never cut by container, because its containers could hold the header and
         // other areas.
         if (slice) return Linear(section, names, slice: true);
-        var blind = ByContainer(section, names);
+        var containerRows = ByContainer(section, names);
         // If there is no anchor for containers, the token cut is skipped too and an empty list is
         // returned.
-        if (blind.Count == 0) return blind;
-        var lin = Linear(section, names, slice: false);
+        if (containerRows.Count == 0) return containerRows;
+        var linearRows = Linear(section, names, slice: false);
         // The token cut wins only when it strictly beats the container cut, so a tie keeps the
         // container rows.
-        return Named(lin, names) > Named(blind, names) ? lin : blind;
+        return Named(linearRows, names) > Named(containerRows, names) ? linearRows : containerRows;
     }
 
     private static int Named(List<(List<string> Texts, List<string> Images)> rows, GiftNames? names) =>

@@ -89,13 +89,11 @@ public sealed class GiftTracker
         }
         empties = 0;
 
-        var p = prev;
-        var n = rows;
         // Bottom is the longest run where the previous read's tail equals the new read's head, so
         // new rows follow it. Top is the run where the previous head equals the new tail, so new
         // rows precede it.
-        var bottom = Overlap(p, n, bottom: true);
-        var top = Overlap(p, n, bottom: false);
+        var bottom = Overlap(prev, rows, bottom: true);
+        var top = Overlap(prev, rows, bottom: false);
         var fresh = new List<GiftRow>();
 
         // If the two refreshes agree, neither added rows nor the agreement is
@@ -107,7 +105,7 @@ public sealed class GiftTracker
         // stable edge changes.
         if ((DownOnly && top > bottom) || (UpOnly && bottom > top)) { bottom = 0; top = 0; }
 
-        // After three empty reads clear prev, p is empty and nothing aligns, so the next read is
+        // After three empty reads clear prev, it is empty and nothing aligns, so the next read is
         // screened against the history too.
         if (bottom == 0 && top == 0)
         {
@@ -115,25 +113,25 @@ public sealed class GiftTracker
             // already reported this is a repaint or a transient garbled read, so
             // only rows that are not in the recent history are reported, which is
             // real backfill rather than the last moment arriving again.
-            foreach (var r in n)
+            foreach (var r in rows)
                 if (!history.ContainsKey(r.Key)) fresh.Add(r);
         }
         else if (bottom >= top)
         {
             // Old rows at the bottom updated.
             for (var k = 0; k < bottom; k++)
-                Update(p[p.Count - bottom + k], n[k], nowMs, output);
-            for (var k = bottom; k < n.Count; k++) fresh.Add(n[k]);
+                Update(prev[prev.Count - bottom + k], rows[k], nowMs, output);
+            for (var k = bottom; k < rows.Count; k++) fresh.Add(rows[k]);
             // A vote is cast only when bottom strictly beat top and rows were actually added.
-            if (bottom > 0 && bottom < n.Count && bottom > top) downVotes++;
+            if (bottom > 0 && bottom < rows.Count && bottom > top) downVotes++;
         }
         else
         {
-            for (var k = 0; k < top; k++) Update(p[k], n[n.Count - top + k], nowMs, output);
+            for (var k = 0; k < top; k++) Update(prev[k], rows[rows.Count - top + k], nowMs, output);
             // Walked backwards, so fresh rows are reported starting from the one next to the
             // matched run.
-            for (var k = n.Count - top - 1; k >= 0; k--) fresh.Add(n[k]);
-            if (top < n.Count) upVotes++;
+            for (var k = rows.Count - top - 1; k >= 0; k--) fresh.Add(rows[k]);
+            if (top < rows.Count) upVotes++;
         }
 
         // Keeps the last 30 fresh rows in their reporting order and drops the earlier ones.
@@ -141,8 +139,8 @@ public sealed class GiftTracker
         foreach (var r in fresh) output.Add(New(r, nowMs));
         // Matched rows are remembered too, which keeps rows that stay on screen inside the history
         // window.
-        foreach (var r in n) Remember(r.Key);
-        prev = n.ToList();
+        foreach (var r in rows) Remember(r.Key);
+        prev = rows.ToList();
         return output;
     }
 

@@ -398,13 +398,13 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                     // Without models the status is model-unavailable; otherwise the capture's own
                     // error or a waiting message, and a blocked probe reason overrides both with
                     // capture-unavailable.
-                    string active = ocr is null
+                    string message = ocr is null
                         ? "本地识别模型加载失败，当前仍在自动尝试读取可访问歌词文字。"
                         : capture.Error.Length > 0 ? capture.Error : "已定位歌词窗口，正在等待画面。";
                     string status = ocr is null ? "model-unavailable" : "waiting-frame";
                     if (ProbeBlockedMessage() is { } blocked)
                     {
-                        active = blocked;
+                        message = blocked;
                         status = "capture-unavailable";
                     }
                     // A hidden window is expected to expose neither pixels nor text.
@@ -421,11 +421,11 @@ public sealed class CaptureLoop(RuntimeState state) : IDisposable
                         {
                             ResetSession();
                             state.Diagnostics.Reconnect();
-                            active = "窗口捕获已中断，正在自动重新连接。";
+                            message = "窗口捕获已中断，正在自动重新连接。";
                             status = "capture-reconnecting";
                         }
                         // Advance moves the gate's clock on with no observation.
-                        Publish(gate.Advance(Environment.TickCount64), active, status);
+                        Publish(gate.Advance(Environment.TickCount64), message, status);
                     }
                 }
             }
