@@ -47,12 +47,12 @@ public sealed class AutomaticSourceSelector
         var fresh = playback.Available && now >= playback.CapturedAt && now - playback.CapturedAt <= 2000;
         var audible = fresh ? playback.Levels.Where(a => a.ProcessId > 0 && a.Active && !a.Muted && double.IsFinite(a.Peak)
             && a.Peak > 0.0001 && a.Peak <= 1.0).Select(a => a.ProcessId).ToHashSet() : new HashSet<int>();
-        var runningPlayers = all.Where(w => audible.Contains(w.ProcessId)).Select(PlayerProfiles.Match).OfType<PlayerProfile>().Select(p => p.Id).ToHashSet();
+        var audiblePlayers = all.Where(w => audible.Contains(w.ProcessId)).Select(PlayerProfiles.Match).OfType<PlayerProfile>().Select(p => p.Id).ToHashSet();
         if (groups.Length == 1)
         {
             // When only one player has candidate windows, audio still decides: if some other known
             // player is audible and this one is not, nothing is followed.
-            if (runningPlayers.Count > 0 && !runningPlayers.Contains(groups[0].Key)) { current = pending = 0; return null; }
+            if (audiblePlayers.Count > 0 && !audiblePlayers.Contains(groups[0].Key)) { current = pending = 0; return null; }
             candidate = Preferred(groups[0]);
         }
         else if (fresh)

@@ -51,12 +51,12 @@ public sealed class NativeOutputDiagnostics
         }
     }
 
-    public void Sent(int count, bool shown, long now)
+    public void Sent(int byteCount, bool shown, long now)
     {
         lock (sync)
         {
             frames += 1;
-            bytes += count;
+            bytes += byteCount;
             frameAt = now;
             visible = shown;
             // A successful frame clears the last failure reason.

@@ -59,14 +59,14 @@ public sealed class FeedWriter(Stream output)
         // The comparison body buckets the position to 250ms; the sent
         // body carries the exact clock. Within 1s an unchanged comparison
         // body is not written again.
-        var body = Body(state, exact: false);
+        var comparison = Body(state, exact: false);
         // Both bodies are built before the repeat check, so the exact one is ready whether or not
         // it gets sent.
         var sendBody = Body(state);
         // A matching comparison body is skipped only while under 1000ms have passed since the last
         // write, so an unchanged state is re-sent as a keepalive.
-        if (body == last && nowMs - lastWrite < 1000) return false;
-        last = body;
+        if (comparison == last && nowMs - lastWrite < 1000) return false;
+        last = comparison;
         lastWrite = nowMs;
         Line(w =>
         {
